@@ -124,7 +124,7 @@ namespace SolutionFinder
             }
 
             bool isLedm = string.Compare(mode, "ledm", true) == 0;
-            IdfChecker checker = new IdfChecker("https://diagnostics.example/ediags", false, null, isLedm, () => CancelHelper.IsCancelled);
+            IdfChecker checker = new IdfChecker(Environment.GetEnvironmentVariable("IDF_SERVER_URL") ?? "https://diagnostics.example/ediags", false, null, isLedm, () => CancelHelper.IsCancelled);
             List<IDFSaveResult> ResultForSave = new List<IDFSaveResult>();
             foreach (DeviceInfo dIt in deviceList)
             {
@@ -278,7 +278,7 @@ namespace SolutionFinder
                 string productNumber = (string)rkSub.GetValue("ProductNumber", "");
                 string deviceType = (string)rkSub.GetValue("DeviceType", "");
                 string nickName = (string)rkSub.GetValue("NickName", "");
-                string isRemoved = (string)rkSub.GetValue("IsRemoved ", "false");
+                string isRemoved = (string)rkSub.GetValue("IsRemoved", "false");
 
                 string ProfileNickName = (string)rkSub.GetValue("NickProfile", "");
                 string IsProfileRemoved = (string)rkSub.GetValue("IsRemovedProfile", "false");
@@ -410,6 +410,7 @@ namespace SolutionFinder
                 {
                     currentUserRegistryDevicesKey = Registry.CurrentUser.OpenSubKey("Software\\IXVEVO\\HPSF\\Devices");
                 }
+                _currentDevicesKey = currentUserRegistryDevicesKey;
                 return currentUserRegistryDevicesKey;
             }
         }
@@ -432,7 +433,7 @@ namespace SolutionFinder
         /// </summary>
         public static bool Is64BitSystem
         {
-            get { return File.Exists(Path.GetPathRoot(Environment.SystemDirectory) + @"Windows\syswow64\notepad.exe"); }
+            get { return !string.IsNullOrEmpty(Environment.SystemDirectory) && File.Exists(Path.GetPathRoot(Environment.SystemDirectory) + @"Windows\syswow64\notepad.exe"); }
         }
     }
 }
