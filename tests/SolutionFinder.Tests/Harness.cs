@@ -31,7 +31,7 @@ namespace SolutionFinder.Tests
             {
                 try
                 {
-                    new System.Net.WebClient().DownloadString("http://127.0.0.1:" + Port + "/");
+                    new WebClient().DownloadString("http://127.0.0.1:" + Port + "/");
                     return;
                 }
                 catch (WebException)
