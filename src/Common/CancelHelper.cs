@@ -25,7 +25,7 @@ namespace SolutionFinder
                     string filePath = Path.Combine(Environment.CurrentDirectory, p.Id.ToString());
                     if (!File.Exists(filePath))
                     {
-                        File.Create(filePath);
+                        File.Create(filePath).Close();
                     }
                 }
             }

@@ -51,10 +51,10 @@ namespace SolutionFinder
                 }
                 if (argsLen > 2)
                 {
-                    lc = args[2].Substring(0, 2).ToLower();
-                    cc = args[2].Substring(3).ToLower();
-                    optin = args[3];
-                    client = args[4];
+                    lc = args[2].Substring(0, Math.Min(2, args[2].Length)).ToLower();
+                    cc = args[2].Length > 3 ? args[2].Substring(3).ToLower() : string.Empty;
+                    optin = argsLen > 3 ? args[3] : string.Empty;
+                    client = argsLen > 4 ? args[4] : string.Empty;
                     if (argsLen > 5)
                     {
                         exemptSN = args[5];

@@ -38,11 +38,18 @@ namespace SolutionFinder.Tests
             _h.Device(true, "cn1online", "Location", _online, "ProductNumber", "A7F64A#ABA", "NickName", "Office");
             _h.Device(true, "cn2offline", "Location", _offline, "ProductNumber", "B3G84A", "NickName", "Home");
             _h.Device(true, "cn3unknown", "Location", _online, "ProductNumber", "ZZ999A", "NickName", "Lab");
+            // a device that answers each request with an error status is online too
+            string error = "127.0.0.1:" + Harness.FreePort();
+            HttpListener errorDevice = new HttpListener();
+            errorDevice.Prefixes.Add("http://" + error + "/none/");
+            errorDevice.Start();
+            _h.Device(true, "cn4error", "Location", error, "ProductNumber", "A7F64A", "NickName", "Hall");
 
             Assert.Equal(0, _h.Run("", "", "en-us", "true", "hpsa"));
 
             var saved = Saved(Harness.ResultFile);
-            Assert.Equal(3, saved.Count);
+            Assert.Equal(4, saved.Count);
+            Assert.True(saved["cn4error"].IsOnline);
             Assert.True(saved["cn1online"].IsOnline);
             Assert.Equal(new[] { "sfs-1001", "sfs-1002", "cqs-2001" }, Ids(saved["cn1online"]));
             IDFSolution first = saved["cn1online"].Solutions[0];
@@ -53,6 +60,11 @@ namespace SolutionFinder.Tests
             Assert.True(saved["cn3unknown"].IsOnline);
             Assert.Empty(saved["cn3unknown"].Solutions);
             Assert.Equal(DataProtectUtil.Decrypt(File.ReadAllText(Harness.ResultFile)), DataProtectUtil.Decrypt(File.ReadAllText(Harness.StatusFile)));
+            errorDevice.Close();
+
+            // without optin and client, and with an empty locale, it asks for SFS alone
+            Assert.Equal(0, _h.Run("cn1online", "", ""));
+            Assert.Equal(new[] { "sfs-1001", "sfs-1002" }, Ids(Saved(Harness.ResultFile)["cn1online"]));
         }
 
         [Fact]

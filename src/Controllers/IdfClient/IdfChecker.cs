@@ -93,6 +93,11 @@ namespace IXVEVO.SSF.Controllers.IdfClient
                 Get(address + (_isLedm ? "/DevMgmt/ProductStatusDyn.xml" : "/"), ProbeTimeout);
                 return true;
             }
+            catch (WebException ex) when (ex.Response != null)
+            {
+                ex.Response.Close();
+                return true;
+            }
             catch (Exception ex)
             {
                 if (DebugLog.IsDebug)
