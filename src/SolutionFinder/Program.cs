@@ -273,7 +273,7 @@ namespace SolutionFinder
                     continue;
                 }
 
-                string produceCode = (string)rkSub.GetValue("ProductLineCode", "");
+                string productLineCode = (string)rkSub.GetValue("ProductLineCode", "");
                 string productName = (string)rkSub.GetValue("ProductName", "");
                 string productNumber = (string)rkSub.GetValue("ProductNumber", "");
                 string deviceType = (string)rkSub.GetValue("DeviceType", "");
@@ -299,7 +299,7 @@ namespace SolutionFinder
                     instance = "usb://";
                 }
                 ProductInstance prodInstance = new ProductInstance(string.Format("{0}?productline={1}&productnumber={2}&productname={3}&lc={4}&cc={5}&client={6}&serialnumber={7}"
-                    , instance + ip, produceCode, productNumber, productName, lc, cc, client, item).ToLowerInvariant());
+                    , instance + ip, productLineCode, productNumber, productName, lc, cc, client, item).ToLowerInvariant());
                 if ((!IsDeviceExistInCU && !string.IsNullOrEmpty(nickName) && string.Compare(isRemoved, "true", true) != 0)
                     || (IsDeviceExistInCU && !string.IsNullOrEmpty(ProfileNickName) && string.Compare(IsProfileRemoved, "true", true) != 0))
                 {
@@ -342,7 +342,7 @@ namespace SolutionFinder
                     continue;
                 }
 
-                string produceCode = (string)rkSub.GetValue("ProductLineCode", "");
+                string productLineCode = (string)rkSub.GetValue("ProductLineCode", "");
                 string productName = (string)rkSub.GetValue("ProductName", "");
                 string productNumber = (string)rkSub.GetValue("ProductNumber", "");
                 string deviceType = (string)rkSub.GetValue("DeviceType", "");
@@ -363,7 +363,7 @@ namespace SolutionFinder
                     instance = "usb://";
                 }
                 ProductInstance prodInstance = new ProductInstance(string.Format("{0}?productline={1}&productnumber={2}&productname={3}&lc={4}&cc={5}&client={6}&serialnumber={7}"
-                    , instance + ip, produceCode, productNumber, productName, lc, cc, client, item).ToLowerInvariant());
+                    , instance + ip, productLineCode, productNumber, productName, lc, cc, client, item).ToLowerInvariant());
                 listDevice.Add(new DeviceInfo() { SerialNumber = item, ProdInstance = prodInstance });
 
             }
