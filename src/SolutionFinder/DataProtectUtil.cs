@@ -21,7 +21,7 @@ namespace HPUpdate
                 byte[] key = Encoding.UTF8.GetBytes("KEY_PLACEHOLDER_");
                 EncryptStr = Convert.ToBase64String(EncryptStringToBytes_Rc2(original, key));
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
             return EncryptStr;
@@ -39,7 +39,7 @@ namespace HPUpdate
                 byte[] fromEncrypt = Convert.FromBase64String(content);
                 DecryptStr = DecryptStringFromBytes_Rc2(fromEncrypt, key);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
             return DecryptStr;
